@@ -1,0 +1,9 @@
+namespace Controls
+{
+	public enum WatermarkType
+	{
+		None,
+		Image,
+		Text
+	}
+}
