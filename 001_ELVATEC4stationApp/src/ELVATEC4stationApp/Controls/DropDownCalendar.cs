@@ -111,7 +111,7 @@ function validate(calendar)
         m = today.getMonth();
         omonth.value = m + 1;
     }
-    if ( isNaN(d) || d < 1 || d > daysInMonth(m,y)){
+    if ( isNaN(d) || d < 1 || d > daysInMonth(omonth.value-1,y)){
         d = 10;
         oday.value = d;
     }
