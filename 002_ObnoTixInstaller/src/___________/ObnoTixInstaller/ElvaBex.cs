@@ -599,7 +599,7 @@ namespace ElvaBex
                         if (sc != null)
                         {
                             sc.Dispose();
-                            runCmd("sc delete ", servicename, true);
+                            runCmd("sc", "delete " + servicename, true);
                             LogFile.WriteLine(System.DateTime.Now.ToString() + " 删除原来安装的监控服务");
                         }
                     }
