@@ -1,7 +1,7 @@
 // InstallUtil's part for the ObnoTix RTX installer:
 //   Setup.exe [/u] /targetDir=<folder>\ /iis=<server> /port=<n> /runsrv=0|1 /run=0|1
-// hands the parameters to an ObnoTixInstaller in its InstallContext, then calls Install and Commit,
-// or Uninstall.
+// hands the parameters to an ObnoTixInstaller in its InstallContext, then calls Install and Commit
+// (Rollback when Install fails), or Uninstall.
 using System;
 using System.Collections;
 using System.Configuration.Install;
@@ -28,7 +28,15 @@ namespace Setup
             }
             else
             {
-                installer.Install(state);
+                try
+                {
+                    installer.Install(state);
+                }
+                catch
+                {
+                    installer.Rollback(state);
+                    throw;
+                }
                 installer.Commit(state);
             }
         }
