@@ -142,7 +142,7 @@ namespace System.Management
                 case "win32_share.create":
                     if (shares.Any(s => WinHost.Same(s[0], (string)inParams["Name"]))) return 22u;
                     if (!Directory.Exists((string)inParams["Path"])) return 24u;
-                    shares.Add(new[] { (string)inParams["Name"], (string)inParams["Path"] });
+                    shares.Add(new[] { (string)inParams["Name"], (string)inParams["Path"], Access((ManagementBaseObject)inParams["Access"]) });
                     WinHost.Write("shares.txt", shares);
                     return 0u;
                 case "win32_share.delete":
@@ -167,6 +167,19 @@ namespace System.Management
                     return 0u;
             }
             throw new NotSupportedException(method);
+        }
+
+        // Who may use a share: the trustee SID and access mask of each ACE; with no descriptor, Everyone may read.
+        private static string Access(ManagementBaseObject descriptor)
+        {
+            if (descriptor == null) return "S-1-1-0:1179817";
+            return string.Join(",", ((object[])descriptor["DACL"]).Cast<ManagementBaseObject>()
+                .Select(ace => Sid((byte[])((ManagementBaseObject)ace["Trustee"])["SID"]) + ":" + ace["AccessMask"]));
+        }
+
+        private static string Sid(byte[] sid)
+        {
+            return "S-" + sid[0] + "-" + sid[7] + string.Concat(Enumerable.Range(0, sid[1]).Select(i => "-" + BitConverter.ToUInt32(sid, 8 + 4 * i)));
         }
 
         public void Put()

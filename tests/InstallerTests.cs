@@ -75,7 +75,8 @@ public class InstallerTests
         Assert.Contains("服务　SZIMService　启动成功！", log);
         Assert.Contains("W3SVC/2\tIIsWebServer\tServerComment=ObnoTix-RTX消息监控WEB服务\tServerBindings=:8081:\tServerState=2\n", Host("metabase.txt"));
         Assert.Contains("W3SVC/2/Root\tIIsWebVirtualDir\tPath=" + target + "\\IMWeb\tAppRoot=/LM/W3SVC/2/Root\tAppIsolated=False\t", Host("metabase.txt"));
-        Assert.Equal("IMDB\t" + target + "\\IMDB\nIMTempData\t" + target + "\\IMWeb\\App_Data\n", Host("shares.txt"));
+        Assert.Equal("IMDB\t" + target + "\\IMDB\tS-1-5-32-544:2032127\nIMTempData\t" + target + "\\IMWeb\\App_Data\tS-1-5-32-544:2032127\n",
+            Host("shares.txt"));
         Assert.Equal("SZIMService\tRunning\n", Host("services.txt"));
         Assert.Equal(new[] { target, "2", "ObnoTix-RTX消息监控WEB服务", "", "localhost" },
             new[] { "Path", "SiteID", "SiteName", "VirtalDir", "WebServer" }.Select(Registry));
@@ -146,7 +147,7 @@ public class InstallerTests
         Assert.Equal(22u, installer.ShareDir("", 10, "imdb", "", target + "IMWeb"));
         Assert.Equal(24u, installer.ShareDir("", 10, "Other", "", target + "missing"));
         Assert.Equal(0u, installer.DelShareName("Unknown"));
-        Assert.Equal("IMDB\t" + target + "IMDB\n", Host("shares.txt"));
+        Assert.Equal("IMDB\t" + target + "IMDB\tS-1-5-32-544:2032127\n", Host("shares.txt"));
         Assert.Equal(0u, installer.DelShareName("IMDB"));
         Assert.Equal("", Host("shares.txt"));
         Assert.Equal(0, installer.ExecuteNonQuery("update sysOptions set paramValue = 'x'"));

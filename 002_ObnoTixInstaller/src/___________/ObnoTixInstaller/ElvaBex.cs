@@ -252,7 +252,17 @@ namespace ElvaBex
                 ManagementClass generator = new ManagementClass(null, "Win32_Share", null);
  
                 inParams = generator.GetMethodParameters("Create");
-                inParams["Access"] = null;
+                // 共享只给本机管理员组 BUILTIN\Administrators (S-1-5-32-544) 完全控制
+                ManagementObject trustee = new ManagementClass(null, "Win32_Trustee", null).CreateInstance();
+                trustee["SID"] = new byte[] { 1, 2, 0, 0, 0, 0, 0, 5, 32, 0, 0, 0, 32, 2, 0, 0 };
+                ManagementObject ace = new ManagementClass(null, "Win32_ACE", null).CreateInstance();
+                ace["AccessMask"] = 2032127;
+                ace["AceType"] = 0;
+                ace["Trustee"] = trustee;
+                ManagementObject access = new ManagementClass(null, "Win32_SecurityDescriptor", null).CreateInstance();
+                access["ControlFlags"] = 4;
+                access["DACL"] = new object[] { ace };
+                inParams["Access"] = access;
                 inParams["Description"] = Description;
                 inParams["MaximumAllowed"] = MaximumAllowed;
                 inParams["Name"] = Name;
