@@ -1,5 +1,7 @@
 // Stand-in for System.ServiceProcess on the stand-in Windows host (see WinHost.cs): the service control
 // manager over the services that the stand-in InstallUtil.exe and sc in stubs/bin leave in services.txt.
+// Starting a service runs its program: one that exits with an error leaves the service stopped.
+using System.Diagnostics;
 using System.Linq;
 using System.Management;
 using System.Threading;
@@ -42,12 +44,14 @@ namespace System.ServiceProcess
         private void SetStatus(ServiceControllerStatus status)
         {
             Row();
-            WinHost.Write("services.txt", WinHost.Read("services.txt").Select(r => WinHost.Same(r[0], name) ? new[] { r[0], status.ToString() } : r));
+            WinHost.Write("services.txt", WinHost.Read("services.txt").Select(r => WinHost.Same(r[0], name) ? new[] { r[0], status.ToString(), r[2] } : r));
         }
 
         public void Start()
         {
-            SetStatus(ServiceControllerStatus.Running);
+            Process program = Process.Start(new ProcessStartInfo(Row()[2]) { UseShellExecute = false });
+            program.WaitForExit();
+            SetStatus(program.ExitCode == 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped);
         }
 
         public void Continue()
@@ -55,12 +59,20 @@ namespace System.ServiceProcess
             SetStatus(ServiceControllerStatus.Running);
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
-            while (Status != desiredStatus) Thread.Sleep(250);
+            for (DateTime end = DateTime.Now + timeout; Status != desiredStatus; Thread.Sleep(250))
+                if (DateTime.Now > end) throw new TimeoutException("The service did not reach " + desiredStatus + " in time.");
         }
 
         public void Dispose()
+        {
+        }
+    }
+
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message)
         {
         }
     }

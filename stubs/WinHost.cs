@@ -1,7 +1,7 @@
 // Stand-in for the Windows machine that ObnoTixInstaller runs on (see stubs/winhost): its state lives in
 // plain files under the folder named by WINHOST_DIR, one row a line, columns separated by tabs:
 // metabase.txt (IIS metabase: path, schema class, name=value...), shares.txt (name, path, who may use it),
-// services.txt (name, status).
+// services.txt (name, status, program).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

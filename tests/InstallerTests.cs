@@ -19,9 +19,9 @@ public class InstallerTests
     {
         Directory.CreateDirectory(target + "IMDB");
         Directory.CreateDirectory(target + "IMWeb/App_Data");
-        File.WriteAllText(target + "SZIMService.exe", "");
+        File.WriteAllText(target + "SZIMService.exe", "#!/bin/sh\n");
         File.WriteAllText(target + "SZIMWatchApp.exe", "#!/bin/sh\ntouch " + target + "watch-started\n");
-        Process.Start("chmod", "+x " + target + "SZIMWatchApp.exe").WaitForExit();
+        Process.Start("chmod", "+x " + target + "SZIMService.exe " + target + "SZIMWatchApp.exe").WaitForExit();
         Sql("create table sysOptions(paramName, paramValue); insert into sysOptions values ('WebHost', '')", true);
     }
 
@@ -43,7 +43,8 @@ public class InstallerTests
             { UseShellExecute = false };
         start.EnvironmentVariables["WINHOST_DIR"] = machine;
         start.EnvironmentVariables["IIS_VERSION"] = iisVersion.ToString();
-        Process.Start(start).WaitForExit();
+        Process setup = Process.Start(start);
+        if (!setup.WaitForExit(60000)) setup.Kill();
         return File.Exists(target + "InstallLog.txt") ? File.ReadAllText(target + "InstallLog.txt") : null;
     }
 
@@ -77,12 +78,22 @@ public class InstallerTests
         Assert.Contains("W3SVC/2/Root\tIIsWebVirtualDir\tPath=" + target + "\\IMWeb\tAppRoot=/LM/W3SVC/2/Root\tAppIsolated=False\t", Host("metabase.txt"));
         Assert.Equal("IMDB\t" + target + "\\IMDB\tS-1-5-32-544:2032127\nIMTempData\t" + target + "\\IMWeb\\App_Data\tS-1-5-32-544:2032127\n",
             Host("shares.txt"));
-        Assert.Equal("SZIMService\tRunning\n", Host("services.txt"));
+        Assert.Equal("SZIMService\tRunning\t" + target + "/SZIMService.exe\n", Host("services.txt"));
         Assert.Equal(new[] { target, "2", "ObnoTix-RTX消息监控WEB服务", "", "localhost" },
             new[] { "Path", "SiteID", "SiteName", "VirtalDir", "WebServer" }.Select(Registry));
         Assert.Equal("http://localhost:8081", Sql("select paramValue from sysOptions where paramName = 'WebHost'"));
         for (int i = 0; i < 50 && !File.Exists(target + "watch-started"); i++) Thread.Sleep(100);
         Assert.True(File.Exists(target + "watch-started"));
+    }
+
+    [Fact]
+    public void InstallGoesOnWhenTheServiceStopsRightAfterStarting()
+    {
+        File.WriteAllText(target + "SZIMService.exe", "#!/bin/sh\nexit 1\n");
+        string log = Install(6, "localhost", "8081", "1");
+
+        Assert.Contains("启动监控服务错误：", log);
+        Assert.StartsWith("SZIMService\tStopped\t", Host("services.txt"));
     }
 
     [Fact]
@@ -118,7 +129,7 @@ public class InstallerTests
         string log = Install(6, "localhost", "8082");
 
         Assert.Contains("监控服务安装返回结果：The transacted install has completed: service SZIMService installed.", log);
-        Assert.Equal("SZIMService\tStopped\n", Host("services.txt"));
+        Assert.StartsWith("SZIMService\tStopped\t", Host("services.txt"));
         Assert.Contains("W3SVC/3\tIIsWebServer\tServerComment=ObnoTix-RTX消息监控WEB服务\tServerBindings=:8082:", Host("metabase.txt"));
     }
 

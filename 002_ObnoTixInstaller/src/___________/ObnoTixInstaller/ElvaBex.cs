@@ -699,7 +699,7 @@ namespace ElvaBex
                                 break;
                         }
 
-                        service.WaitForStatus(ServiceControllerStatus.Running);
+                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         ServiceControllerStatus status = service.Status;
                         if (status == ServiceControllerStatus.Running)
                         {
