@@ -275,7 +275,7 @@ namespace ElvaBex
             }
             catch
             {
-                return Convert.ToUInt32("0");
+                return 0;
             }
         }
 
@@ -284,14 +284,12 @@ namespace ElvaBex
             try
             {
                 ManagementObject environment = new ManagementObject("Win32_Share='" + sharename + "'");
-                ManagementBaseObject inParams = null;
-
-                ManagementBaseObject outParams = environment.InvokeMethod("Delete", inParams, null);
+                ManagementBaseObject outParams = environment.InvokeMethod("Delete", null, null);
                 return Convert.ToUInt32(outParams.Properties["ReturnValue"].Value);
             }
             catch
             {
-                return Convert.ToUInt32("0");
+                return 0;
             }
 
         }
@@ -423,7 +421,7 @@ namespace ElvaBex
                 }
  
                 // Add Virtual Directory to root
-                DirectoryEntry VDirEntry = webroot.Children.Add(VDirName, "IIsWebVirtualDir");
+                DirectoryEntry VDirEntry = webroot.Children.Add(VDirName, VirDirSchemaName);
   
  
                 VDirEntry.Properties["AppFriendlyName"][0] = "EaseOKRTXWeb";
@@ -465,11 +463,10 @@ namespace ElvaBex
         {
             try
             {
-                string S_ID = siteid;
-                if (S_ID == null || S_ID.Equals(""))
+                if (siteid == null || siteid.Equals(""))
                     return "error:该站点不存在. ";
                 
-                if (S_ID == "1")
+                if (siteid == "1")
                 {
                     DirectoryEntry dir_Root = new DirectoryEntry("IIS://" + servername + "/W3SVC/1/Root");
                     string returnStr = "";
@@ -499,7 +496,7 @@ namespace ElvaBex
                     DirectoryEntry target = new DirectoryEntry();
                     oWebService.RefreshCache();                  
                     // 查找站点
-                    target = oWebService.Children.Find(S_ID,"IISWebServer");
+                    target = oWebService.Children.Find(siteid,"IISWebServer");
                     // 删除站点
                     oWebService.Children.Remove(target);
                     oWebService.CommitChanges();
