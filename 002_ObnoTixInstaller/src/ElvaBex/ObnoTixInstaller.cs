@@ -622,10 +622,10 @@ namespace ElvaBex
                     LogFile.Flush();
                 }
 
-                int VV = GetIISVersion();
-                LogFile.WriteLine(System.DateTime.Now.ToString() + " 系统安装的IIS版本=" + VV.ToString());
+                int iisVersion = GetIISVersion();
+                LogFile.WriteLine(System.DateTime.Now.ToString() + " 系统安装的IIS版本=" + iisVersion.ToString());
 
-                if (VV <= 5) // IIS 5.0... 
+                if (iisVersion <= 5) // IIS 5.0... 
                 {
                     vdir = "ObnoTix-RTX";
                     results = CreateWebVDir(vdir, targetDir + "\\IMWeb",iis);
@@ -667,7 +667,7 @@ namespace ElvaBex
                 //修改系统配置中的WEB服务器地址
                 string webhost = "http://" + iis;
                 if ( !port.Equals("80") ) webhost = webhost + ":" + port;                
-                if ( VV <= 5)  webhost = webhost +"/"+ vdir;
+                if ( iisVersion <= 5)  webhost = webhost +"/"+ vdir;
 
                 if ( ExecuteNonQuery("update sysOptions set paramValue='"+ webhost.Replace("'", "''") + "' where paramName='WebHost'") >0)
                 {
